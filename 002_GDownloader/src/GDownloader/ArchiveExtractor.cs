@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using NorneFen.Proto;
 using NorneFen.Utils;
 using SharpSevenZip;
 using SharpSevenZip.EventArguments;
@@ -258,7 +257,7 @@ internal class ArchiveExtractor
 
             // Extract.bin.000 is unpacked with SharpSevenZip into the download folder before
             // arc.exe is started from there.
-            var extractPath = Path.GetDirectoryName(archivePath) + "\\Extract.bin.000";
+            var extractPath = Path.Combine(Path.GetDirectoryName(archivePath), "Extract.bin.000");
             if (!File.Exists(extractPath))
             {
                 Logger.Log("Installer : Could not find file -> Extract.bin.000");
@@ -347,8 +346,9 @@ internal class ArchiveExtractor
 
                             while (!cts.IsCancellationRequested)
                             {
-                                var hWnd = GetConsoleWindow();
-                                // The loop ends when this process has no console window.
+                                var hWnd = OperatingSystem.IsWindows() ? GetConsoleWindow() : IntPtr.Zero;
+                                // The loop ends when this process has no console window, as off
+                                // Windows, where kernel32 is not there to ask.
                                 if (hWnd == IntPtr.Zero)
                                 {
                                     break;

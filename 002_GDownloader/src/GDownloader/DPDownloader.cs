@@ -447,6 +447,7 @@ namespace GDownloader
                 chunk = _resumeMeta.Chunks[idx];
             }
 
+            int retries = 0;
             while (true)
             {
                 try
@@ -494,9 +495,9 @@ namespace GDownloader
                 {
                     lock(_metaLock) chunk.Status = ChunkStatus.Failed;
 
-                    // If a network issue, try again. If a real problem like disk space issue,
-                    // abort the download
-                    if (IsNetworkError(ex))
+                    // If a network issue, try again, at most MaxRetries times. If a real problem
+                    // like disk space issue, abort the download
+                    if (IsNetworkError(ex) && retries++ < MaxRetries)
                     {
                         // Corruption case: try regenerating only this chunk if we have validation blocks covering it
                         if (_resumeMeta is not null && (_resumeMeta.ValidationBlocks?.Count ?? 0) > 0 && _resumeMeta.ValidationChunkSize > 0)

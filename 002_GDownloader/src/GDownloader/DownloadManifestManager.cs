@@ -35,9 +35,9 @@ public class DownloadManifestManager
 
         // All paths come from the first file's folder. Base.txt or Update.txt there holds the
         // version and selects a base or cumulative release.
-        var releaseManifestPath = Path.GetDirectoryName(files[0]) + "\\ReleaseManifest.json";
-        var baseTxtPath = Path.GetDirectoryName(files[0]) + "\\Base.txt";
-        var updTxtPath = Path.GetDirectoryName(files[0]) + "\\Update.txt";
+        var releaseManifestPath = Path.Combine(Path.GetDirectoryName(files[0]), "ReleaseManifest.json");
+        var baseTxtPath = Path.Combine(Path.GetDirectoryName(files[0]), "Base.txt");
+        var updTxtPath = Path.Combine(Path.GetDirectoryName(files[0]), "Update.txt");
         // Both marker files together are rejected. With neither, the method returns below without
         // writing anything.
         if (File.Exists(baseTxtPath) && File.Exists(updTxtPath))
@@ -120,11 +120,11 @@ public class DownloadManifestManager
         string? manifestPath;
         if (currentRelease.Type == ReleaseManifest.ReleaseType.Base)
         {
-            manifestPath = Path.GetDirectoryName(files[0]) + "\\" + manifestName;
+            manifestPath = Path.Combine(Path.GetDirectoryName(files[0]), manifestName);
         }
         else
         {
-            manifestPath = Path.GetDirectoryName(files[0]) + "\\" + manifestName;
+            manifestPath = Path.Combine(Path.GetDirectoryName(files[0]), manifestName);
         }
 
         Directory.CreateDirectory(Path.GetDirectoryName(manifestPath));

@@ -16,6 +16,11 @@ namespace GDownloader
             new();
     }
 
+    public enum InstallState
+    {
+        Installed
+    }
+
     public class UpdateHistoryEntry
     {
         public DateTime Date { get; set; }

@@ -1,10 +1,21 @@
-using DPDownloader;
+using static GDownloader.DPDownloader;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace GDownloader
 {
+    /// <summary>
+    /// What RepairDecisionPolicy.Decide advises for a file.
+    /// </summary>
+    enum RepairDecision
+    {
+        NoAction,
+        RecoverBlocks,
+        RedownloadFile,
+        Abort
+    }
+
     /// <summary>
     /// Decides how to repair a file based on validation results.
     /// </summary>

@@ -128,6 +128,11 @@ public class HelperTests
                     ctx.Response.ContentLength64 = 5;
                     Reply(ctx, "12345");
                     break;
+                case "/big":
+                    ctx.Response.ContentLength64 = 3L << 30;
+                    Reply(ctx, "1");
+                    ctx.Response.Abort();
+                    break;
                 case "/chunked":
                     ctx.Response.SendChunked = true;
                     Reply(ctx, "12345");
@@ -139,6 +144,7 @@ public class HelperTests
         });
 
         Assert.Equal("5", Result(Helper.UrlGetFileSize(server.Url + "sized")));
+        Assert.Equal((3L << 30).ToString(), Result(Helper.UrlGetFileSize(server.Url + "big")));
         Assert.Equal("-1", Result(Helper.UrlGetFileSize(server.Url + "chunked")));
         Assert.Equal("-1", Result(Helper.UrlGetFileSize(server.Url + "gone")));
     }

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Text;
 using GDownloader;
 using static GDownloader.DPDownloader;
@@ -31,7 +32,7 @@ public class ProgramTests
         var data = RandomBytes(16 * 1024 * 1024 + 1);
 
         await Publish(folder, "Base.txt", "1.0", ("Game.bin", data));
-        await Publish(folder, "Update.txt", "1.1", ("Patch.bin", [1, 2, 3]));
+        await Publish(folder, "Update.txt", "1.1\n", ("Patch.bin", [1, 2, 3]));
 
         var releases = await ReleaseManifest.LoadAsync(Path.Combine(folder, "ReleaseManifest.json"));
         Assert.Equal("1.1", releases!.LatestVersion);
@@ -85,15 +86,11 @@ public class ProgramTests
         Assert.DoesNotContain(server.Requests.Skip(before), r => r.Contains("Game_1.0.rar") || r.Contains("Data_1.1.arc"));
     }
 
-    [Fact]
-    public async Task Download_ResumesFromMetadata_RequestingOnlyTheRest()
+    /// <summary>
+    /// Joins a downloader for the one file of the published release, as Program joins them.
+    /// </summary>
+    private static async Task<(DPDownloader Downloader, ResumeMetadataIO MetadataIo)> Downloader(string folder, TestServer server, string downloads)
     {
-        var folder = TempDir();
-        var data = RandomBytes(400_000);
-        await Publish(folder, "Base.txt", "1.0", ("Game.bin", data));
-        using var server = TestServer.ServeFolder(folder);
-        var downloads = TempDir();
-        // Joined as Program joins them for one file of the release.
         var appConfig = new AppConfig { GameDownloadPath = downloads };
         appConfig.HostList.Add(server.Url);
         appConfig.releaseManifest = (await ReleaseManifest.LoadAsync(Path.Combine(folder, "ReleaseManifest.json")))!;
@@ -102,6 +99,18 @@ public class ProgramTests
         var entry = release.DownloadManifest.Files.Single();
         entry.ManifestName = release.ManifestUrl;
         var metadataIo = new ResumeMetadataIO(appConfig, entry);
+        return (new DPDownloader(entry, metadataIo, appConfig), metadataIo);
+    }
+
+    [Fact]
+    public async Task Download_ResumesFromMetadata_RequestingOnlyTheRest()
+    {
+        var folder = TempDir();
+        var data = RandomBytes(400_000);
+        await Publish(folder, "Base.txt", "1.0", ("Game.bin", data));
+        using var server = TestServer.ServeFolder(folder);
+        var downloads = TempDir();
+        var (downloader, metadataIo) = await Downloader(folder, server, downloads);
 
         // The first chunk is done and the second half done, as a paused run leaves them.
         var meta = await metadataIo.CreateNewAsync(4, false);
@@ -115,12 +124,80 @@ public class ProgramTests
         Array.Copy(data, partial, second.Start + second.Downloaded);
         File.WriteAllBytes(Path.Combine(downloads, "Game.bin.tmp"), partial);
 
-        await new DPDownloader(entry, metadataIo, appConfig).StartAsync();
+        await downloader.StartAsync();
 
         Assert.Equal(data, File.ReadAllBytes(Path.Combine(downloads, "Game.bin")));
         var expected = new[] { (second.Start + 1000, second.End), (meta.Chunks[2].Start, meta.Chunks[2].End), (meta.Chunks[3].Start, meta.Chunks[3].End) }
             .Select(r => $"GET /Game.bin bytes={r.Item1}-{r.Item2}");
         Assert.Equal(expected.Order(), server.Requests.Where(r => r.StartsWith("GET")).Order());
+    }
+
+    [Fact]
+    public async Task Download_FinishesUnderSpeedLimitBelowOneRead_AndPauseIsNoCompletion()
+    {
+        var folder = TempDir();
+        var data = RandomBytes(3000);
+        await Publish(folder, "Base.txt", "1.0", ("Game.bin", data));
+        using var server = TestServer.ServeFolder(folder);
+        var (downloader, _) = await Downloader(folder, server, TempDir());
+        downloader.ChunkCount = 1;
+        downloader.SpeedLimitBytesPerSec = 1000;
+        var completed = 0;
+        downloader.DownloadCompleted += () => completed++;
+
+        await downloader.StartAsync(new CancellationTokenSource(TimeSpan.FromSeconds(20)).Token);
+
+        Assert.Equal(1, completed);
+
+        // Paused while four of the eight chunks wait on the server and the rest on the semaphore.
+        using var slow = new TestServer(ctx =>
+        {
+            if (ctx.Request.HttpMethod == "GET")
+                Thread.Sleep(2000);
+            TestServer.Serve(folder, ctx);
+        });
+        (downloader, _) = await Downloader(folder, slow, TempDir());
+        downloader.DownloadCompleted += () => completed++;
+        var run = downloader.StartAsync();
+        await Task.Delay(500);
+        await downloader.PauseAsync();
+        await run;
+
+        Assert.Equal(1, completed);
+    }
+
+    [Fact]
+    public async Task Download_BrokenRange_CountsOnlyBlocksThatJoinTheWrittenBytes()
+    {
+        var folder = TempDir();
+        var data = RandomBytes(16 * 1024 * 1024 + 100_000);
+        await Publish(folder, "Base.txt", "1.0", ("Game.bin", data));
+        var gets = 0;
+        // The first range breaks off 50 KB into the second validation block; the recovery of the
+        // first block succeeds and that of the second fails once.
+        using var server = new TestServer(ctx =>
+        {
+            var get = ctx.Request.HttpMethod == "GET" ? Interlocked.Increment(ref gets) : 0;
+            if (get == 1)
+            {
+                ctx.Response.StatusCode = 206;
+                ctx.Response.AddHeader("Content-Range", $"bytes 0-{data.Length - 1}/{data.Length}");
+                ctx.Response.ContentLength64 = data.Length;
+                ctx.Response.OutputStream.Write(data, 0, 16 * 1024 * 1024 + 50_000);
+                ctx.Response.Abort();
+            }
+            else if (get == 3)
+                ctx.Response.StatusCode = 503;
+            else
+                TestServer.Serve(folder, ctx);
+        });
+        var downloads = TempDir();
+        var (downloader, _) = await Downloader(folder, server, downloads);
+        downloader.ChunkCount = 1;
+
+        await downloader.StartAsync();
+
+        Assert.Equal(data, File.ReadAllBytes(Path.Combine(downloads, "Game.bin")));
     }
 
     [Fact]
@@ -145,7 +222,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public async Task Extract_EntryOutsideInstallFolder_RaisesExtractionFailed()
+    public async Task Extract_RaisesExtractionFailed_ForEntryOutsideInstallFolderOrNoArcToStart()
     {
         var downloads = TempDir();
         var install = Path.Combine(TempDir(), "game");
@@ -162,5 +239,17 @@ public class ProgramTests
         Assert.IsType<InvalidDataException>(failure);
         Assert.False(completed);
         Assert.False(File.Exists(Path.Combine(install, "..", "evil.txt")));
+
+        // A FreeArc release whose Extract.bin.000 holds no arc.exe to start.
+        File.WriteAllBytes(Path.Combine(downloads, "data.arc"), FreeArc(("a.txt", [1])));
+        using (var zip = new ZipArchive(File.Create(Path.Combine(downloads, "Extract.bin.000")), ZipArchiveMode.Create))
+            zip.CreateEntry("readme.txt");
+        release.DownloadManifest.Files[0].Name = "data.arc";
+        failure = null;
+
+        await extractor.ExtractAsync(release, _ => { });
+
+        Assert.IsType<System.ComponentModel.Win32Exception>(failure);
+        Assert.False(completed);
     }
 }

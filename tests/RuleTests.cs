@@ -48,6 +48,27 @@ public class RuleTests
     }
 
     [Fact]
+    public void Crc32_ComputeParallel_MatchesWholeFileCrc_WithRangesPastFourGigabytes()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "zeros.bin");
+        const long size = (8L << 30) + 3;
+        using (var file = File.Create(path))
+            file.SetLength(size);
+        var expected = new System.IO.Hashing.Crc32();
+        var zeros = new byte[1 << 20];
+        for (var left = size; left > 0; left -= zeros.Length)
+            expected.Append(zeros.AsSpan(0, (int)Math.Min(left, zeros.Length)));
+        try
+        {
+            Assert.Equal(expected.GetCurrentHashAsUInt32(), Crc32.ComputeParallel(path, 2));
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
     public void RollingMedian_KeepsOnlyItsWindow()
     {
         var median = new RollingMedian(3);
@@ -62,7 +83,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void DpStream_ReadsBackInBigAndLittleOrder()
+    public void DpStream_ReadsBackInBigAndLittleOrder_AndStopsAtTheEnd()
     {
         using var stream = new DpStream();
         stream.WriteInt32(0x01020304, Endian.Big);
@@ -78,6 +99,10 @@ public class RuleTests
         Assert.Equal(0x01020304, stream.ReadInt32(Endian.Little));
         stream.Endian = Endian.Big;
         Assert.Equal(0xABCD, stream.ReadUInt16());
+
+        // The end of the stream ends a string or a 7-bit integer as a 0 byte would.
+        Assert.Equal("ab", new DpStream("ab"u8.ToArray()).ReadString(DpStream.TextEncoding.UTF8));
+        Assert.Equal(0x2C, new DpStream([0xAC]).Read7BitEncodedInt());
     }
 
     [Fact]

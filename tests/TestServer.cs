@@ -42,7 +42,9 @@ public sealed class TestServer : IDisposable
     /// Serves the files of a folder, answering a Range request with 206 and Content-Range, or
     /// with the whole file and 200 when ranges is false.
     /// </summary>
-    public static TestServer ServeFolder(string folder, bool ranges = true) => new(ctx =>
+    public static TestServer ServeFolder(string folder, bool ranges = true) => new(ctx => Serve(folder, ctx, ranges));
+
+    public static void Serve(string folder, HttpListenerContext ctx, bool ranges = true)
     {
         var path = Path.Combine(folder, Uri.UnescapeDataString(ctx.Request.Url!.AbsolutePath.TrimStart('/')));
         if (!File.Exists(path))
@@ -64,7 +66,7 @@ public sealed class TestServer : IDisposable
         ctx.Response.ContentLength64 = to - from + 1;
         if (ctx.Request.HttpMethod != "HEAD")
             ctx.Response.OutputStream.Write(data, (int)from, (int)(to - from + 1));
-    });
+    }
 
     public void Dispose() => listener.Close();
 }

@@ -224,9 +224,11 @@ namespace APIHelper
         {
             try
             {
-                var ping = new System.Net.NetworkInformation.Ping();
-                var reply = ping.Send(ipAddress, 3000);
-                return (reply.Status == System.Net.NetworkInformation.IPStatus.Success) ? "1" : "0";
+                using (var ping = new System.Net.NetworkInformation.Ping())
+                {
+                    var reply = ping.Send(ipAddress, 3000);
+                    return (reply.Status == System.Net.NetworkInformation.IPStatus.Success) ? "1" : "0";
+                }
             }
             catch (Exception)
             {
@@ -316,7 +318,7 @@ namespace APIHelper
                     {
                         var contentLength = response.Content.Headers.ContentLength;
                         // The size is -1 when the server sends no Content-Length.
-                        int size = (int)(contentLength ?? -1);
+                        long size = contentLength ?? -1;
                         _apiResults[Id] = size.ToString();
                         return;
                     }

@@ -152,7 +152,7 @@ namespace SysInfo
             eSound = LoadPath(AudioList, AudioCard);
             eDrive = PublishVector(DriveList, DiskInfo);
             // These default ratings stand whenever no comparison runs: when GPUList is null, or
-            // when eSound or eDrive found no match.
+            // when eSound, eDrive or the reference card for either found no match.
             MUMainType = DeploymentInvoker.LoadPath(40);
             DriveMainType = DeploymentInvoker.LoadPath(44);
             nHardDisk = DeploymentInvoker.LoadPath(48);
@@ -167,11 +167,11 @@ namespace SysInfo
                 SoundCard1 = LoadPath(AudioList, cardName1);
                 string cardName2 = ToolbarScope.LoadPath(ActionTable.LoadPath(mauinfo), MethodOptions.LoadPath(139)) ? Connection.LoadPath(GPUList, newProcess).dataSet : Connection.LoadPath(GPUList, newProcess).firstPath;
                 DriveCard = PublishVector(DriveList, cardName2);
-                if (eSound != null)
+                if (eSound != null && SoundCard1 != null)
                 {
                     MUMainType = ChipMergeLogic(eSound.b, SoundCard1.b);
                 }
-                if (eDrive != null)
+                if (eDrive != null && DriveCard != null)
                 {
                     DriveMainType = ChipMergeLogic(eDrive.b, DriveCard.b);
                 }
@@ -327,6 +327,7 @@ namespace SysInfo
                 catch
                 {
                     tolog = DriveEditor.LoadPath(tolog, MethodOptions.LoadPath(125));
+                    tolog = DriveEditor.LoadPath(tolog, MethodOptions.LoadPath(152));
                 }
             }
 
@@ -782,6 +783,11 @@ namespace SysInfo
                 char[] separators = ProcessHelper.LoadPath(DeploymentInvoker.LoadPath(380));
                 separators[DeploymentInvoker.LoadPath(384)] = (char)DeploymentInvoker.LoadPath(388);
                 string[] parts = ActivityType.LoadPath(code, separators);
+                // A name with fewer parts than this stage reads matches nothing here either.
+                if (parts.Length <= Math.Max(DeploymentInvoker.LoadPath(392), DeploymentInvoker.LoadPath(396)))
+                {
+                    return localclass;
+                }
                 string headCode = DiskSettings.LoadPath(parts[DeploymentInvoker.LoadPath(392)], MethodOptions.LoadPath(918), parts[DeploymentInvoker.LoadPath(396)]);
                 string[] vendorList = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where<string>(PcitureFactory.LoadPath(ViewResolver.LoadPath(code, DeploymentInvoker.LoadPath(400), TextFileEventArgs.LoadPath(headCode)), MethodOptions.LoadPath(1316)), (argv) =>
                 {
@@ -1006,8 +1012,9 @@ namespace SysInfo
             try
             {
                 string RigOfFlag;
-                // Values not listed get the same string as the four-value group above.
-                int rigVersion = PaneAttribute.LoadPath(VectorSite.LoadPath(rkAddin, MethodOptions.LoadPath(1704)));
+                // Values not listed get the same string as the four-value group above. A missing
+                // key reads as release 0.
+                int rigVersion = rkAddin == null ? 0 : PaneAttribute.LoadPath(VectorSite.LoadPath(rkAddin, MethodOptions.LoadPath(1704)));
                 if (rigVersion == DeploymentInvoker.LoadPath(516))
                 {
                     RigOfFlag = MethodOptions.LoadPath(1719);

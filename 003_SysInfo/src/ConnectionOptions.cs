@@ -132,13 +132,13 @@ namespace SysInfo
                 // the same helper with an empty replacement, so gpuModel may no longer contain it.
                 string requiredGpuName = BookmarkQueue.ListTextFile(EditorStream.ListTextFile(gpuName), MethodManager.ListTextFile(139)) ? LineTable.ListTextFile(requirements, requirementIndex).currentSyncObject : LineTable.ListTextFile(requirements, requirementIndex).queryEnabled;
                 ToolbarLayout requiredGpu = InsertPage(gpuList, requiredGpuName);
-                if (cpu != null)
+                if (cpu != null && requiredCpu != null)
                 {
-                    // Scores are overwritten only when the installed part was found in the list;
-                    // otherwise they keep the starting constants above.
+                    // Scores are overwritten only when the installed and the required part were
+                    // both found in the list; otherwise they keep the starting constants above.
                     cpuScore = GetPercentage(cpu.b, requiredCpu.b);
                 }
-                if (gpu != null)
+                if (gpu != null && requiredGpu != null)
                 {
                     gpuScore = GetPercentage(gpu.b, requiredGpu.b);
                 }
@@ -674,9 +674,13 @@ namespace SysInfo
 
             if (mode == null)
             {
-                // A name with fewer parts than the positions indexed here throws
-                // IndexOutOfRangeException. Unlike the GPU lookup, this method has no catch.
+                // A name with fewer parts than the positions indexed here matches nothing. Unlike
+                // the GPU lookup, this method has no catch.
                 string[] slices = ActionConverter.ListTextFile(cpuName, new char[] { (char)ControlSerializer.ListTextFile(388) });
+                if (slices.Length <= Math.Max(ControlSerializer.ListTextFile(392), ControlSerializer.ListTextFile(396)))
+                {
+                    return mode;
+                }
                 string family = QueueList.ListTextFile(slices[ControlSerializer.ListTextFile(392)], MethodManager.ListTextFile(918), slices[ControlSerializer.ListTextFile(396)]);
 
                 string[] modeDisplays = ServerManager.ListTextFile(ReferenceTree.ListTextFile(cpuName, ControlSerializer.ListTextFile(400), NetworkAttribute.ListTextFile(family)), MethodManager.ListTextFile(1316)).Where(part => DatabaseAttribute.ListTextFile(part, string.Empty) && NetworkAttribute.ListTextFile(part) > ControlSerializer.ListTextFile(716)).ToArray<string>();
@@ -839,7 +843,8 @@ namespace SysInfo
             string itemPath_ = MethodManager.ListTextFile(1603);
             using (RegistryKey baseKey = FormAttribute.ListTextFile(Microsoft.Win32.Registry.LocalMachine, itemPath_))
             {
-                int release = MenuItemOptions.ListTextFile(SolutionInvoker.ListTextFile(baseKey, MethodManager.ListTextFile(1704)));
+                // A missing key reads as release 0.
+                int release = baseKey == null ? 0 : MenuItemOptions.ListTextFile(SolutionInvoker.ListTextFile(baseKey, MethodManager.ListTextFile(1704)));
                 string version;
 
                 // Release values are matched exactly, not by range. Any value not listed reports

@@ -8,8 +8,8 @@ namespace GDownloader;
 
 /// <summary>
 /// Unpacks the first file of a release's download manifest into the install folder, picking the
-/// extractor from the file's first four bytes. ExtractionCompleted fires only on success, and only
-/// the RAR path raises ExtractionFailed.
+/// extractor from the file's first four bytes. ExtractionCompleted fires only on success, and
+/// ExtractionFailed on a failure of the RAR path or an exception in the FreeArc path.
 /// </summary>
 internal class ArchiveExtractor
 {
@@ -240,7 +240,7 @@ internal class ArchiveExtractor
 
     /// <summary>
     /// Runs arc.exe from the download folder and counts the run as successful only if its output
-    /// contains "All OK". Every failure returns false without raising ExtractionFailed.
+    /// contains "All OK". Every failure returns false, and an exception also raises ExtractionFailed.
     /// </summary>
     private async Task<bool> ExtractFreeArc(ReleaseManifest.Release release,
         Action<ExtractionProgress> report)
@@ -411,9 +411,10 @@ internal class ArchiveExtractor
                 }
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
             // Any exception, including a failure to start arc.exe, yields false.
+            ExtractionFailed?.Invoke(ex);
             return false;
         }
         

@@ -58,14 +58,14 @@ public static class Crc32
         var remainder = fileSize % threadCount;
 
         var crcParts = new uint[threadCount];
-        var lenParts = new int[threadCount];
+        var lenParts = new long[threadCount];
 
         Parallel.For(0, threadCount, i =>
         {
             var start = i * chunkSize;
             var end = i == threadCount - 1 ? start + chunkSize + remainder : start + chunkSize;
             var length = end - start;
-            lenParts[i] = (int)length;
+            lenParts[i] = length;
 
             // Ranges that are empty, as when the file is shorter than threadCount, get CRC 0 and
             // length 0, which Combine leaves unchanged.
@@ -136,7 +136,7 @@ public static class Crc32
     /// Gives the CRC of two concatenated blocks from their CRCs and the second block's length by
     /// applying the zero-byte shift operator crc2Length times through repeated squaring.
     /// </summary>
-    private static uint Combine(uint crc1, uint crc2, int crc2Length)
+    private static uint Combine(uint crc1, uint crc2, long crc2Length)
     {
         var even = new uint[32];
         var odd = new uint[32];
@@ -154,7 +154,7 @@ public static class Crc32
         gf2_matrix_square(even, odd);
         gf2_matrix_square(odd, even);
 
-        var len = (uint)crc2Length;
+        var len = (ulong)crc2Length;
 
         do
         {

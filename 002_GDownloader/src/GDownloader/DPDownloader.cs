@@ -292,8 +292,8 @@ namespace GDownloader
                     lock (_metaLock)
                     {
                         // Empty Chunks would count as both all-completed and all-failed. A mix of
-                        // completed and failed chunks takes neither branch and falls through to
-                        // the save below.
+                        // statuses, as after PauseAsync or when some chunks failed for good, takes
+                        // neither branch and falls through to the save below without completing.
                         allCompleted = _resumeMeta.Chunks.All(c => c.Status == ChunkStatus.Completed);
                         allFailed = _resumeMeta.Chunks.All(c => c.Status == ChunkStatus.Failed);
                     }
@@ -323,7 +323,7 @@ namespace GDownloader
                             
                             if (File.Exists(_filePath + ".tmp")) File.Move(_filePath + ".tmp", _filePath);
                         }
-                        catch (Exception ex) { Console.WriteLine(ex); }
+                        catch (Exception ex) { Console.WriteLine(ex); allCompleted = false; }
                     }
 
                     if (allFailed)
@@ -341,7 +341,8 @@ namespace GDownloader
                     try { await Task.WhenAll(saverTask, reporterTask).ConfigureAwait(false); } catch { }
 
                     _speedStopwatch.Stop();
-                    DownloadCompleted?.Invoke();
+                    if (allCompleted)
+                        DownloadCompleted?.Invoke();
                 }
                 catch (OperationCanceledException)
                 {
@@ -530,17 +531,16 @@ namespace GDownloader
                                     long blockEnd = vb.Offset + vb.Length - 1;
                                     long overlapStart = Math.Max(vb.Offset, chunkStart);
                                     long overlapEnd = Math.Min(blockEnd, chunkEnd);
-                                    // For that block and chunk, overlapStart is 4096 and
-                                    // overlapEnd is 4999, so 904 bytes are counted.
                                     long overlap = overlapEnd >= overlapStart ? (overlapEnd - overlapStart + 1) : 0;
 
                                     if (overlap > 0)
                                     {
                                         lock (_metaLock)
                                         {
-                                            // Capped so that overlapping recovered blocks cannot
-                                            // push Downloaded past the chunk length.
-                                            chunk.Downloaded = Math.Min((chunk.End - chunk.Start + 1), chunk.Downloaded + overlap);
+                                            // Downloaded counts the written bytes from the chunk
+                                            // start, so a block extends it only where it joins them.
+                                            if (vb.Offset <= chunk.Start + chunk.Downloaded)
+                                                chunk.Downloaded = Math.Max(chunk.Downloaded, overlapEnd - chunk.Start + 1);
                                         }
                                         Interlocked.Add(ref _bytesSinceLastReport, overlap);
                                     }
@@ -559,7 +559,6 @@ namespace GDownloader
                                 chunk.Status = (remaining > 0) ? ChunkStatus.Failed : ChunkStatus.Completed;
                             }
                             if (chunk.Status == ChunkStatus.Completed) return;
-                            continue;
                         }
 
                         // Exponential backoff before next try
@@ -757,21 +756,22 @@ namespace GDownloader
                     bytesNow = _bytesThisInterval;
                     elapsedSec = _throttleStopwatch.Elapsed.TotalSeconds;
 
-                    // Reset window every ~100ms
-                    if (elapsedSec > 0.1)
+                    // Reset the window every ~100ms, once the bytes sent in it fit the limit
+                    if (elapsedSec > 0.1 && bytesNow <= limit * elapsedSec)
                     {
                         _bytesThisInterval = 0;
                         _throttleStopwatch.Restart();
 
                         // After reset, bytes = what we want to send!
                         bytesNow = 0;
-                        // Stands in for zero elapsed time so the division below stays finite.
-                        elapsedSec = 0.001; // Avoid dividing by 0
+                        // Stands in for zero elapsed time in the check below.
+                        elapsedSec = 0.001;
                     }
                 }
 
-                // Check if sending these bytes is allowed
-                if (((bytesNow / elapsedSec) + bytes) <= limit)
+                // A new window takes one buffer of any size; after that, the bytes sent in the
+                // window must stay within the limit for the time it has run.
+                if (bytesNow == 0 || (bytesNow + bytes) <= limit * elapsedSec)
                 {
                     lock (_throttleLock)
                     {
@@ -979,7 +979,7 @@ namespace GDownloader
                 return "--:--:--";
 
             // When near completion or remaining is small, show a conservative max
-            if (progress >= 97.0 || remainingBytes < 3 * 1024 * 1024 || activeChunks <= 1)
+            if (progress >= 97.0 || remainingBytes < 3 * 1024 * 1024)
             {
                 var simpleSeconds = Math.Min(10, remainingBytes / speedBps);
                 return TimeSpan.FromSeconds(simpleSeconds).ToString(@"hh\:mm\:ss");

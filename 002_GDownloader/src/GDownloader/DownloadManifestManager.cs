@@ -52,7 +52,7 @@ public class DownloadManifestManager
         var releaseManifest = rm ?? new ReleaseManifest();
         if (File.Exists(baseTxtPath))
         {
-            var version = await File.ReadAllTextAsync(baseTxtPath);
+            var version = (await File.ReadAllTextAsync(baseTxtPath)).Trim();
             if (!string.IsNullOrEmpty(releaseManifest.LatestVersion))
             {
                 // A new version must be strictly greater than LatestVersion, and Version throws on
@@ -81,12 +81,12 @@ public class DownloadManifestManager
         }
         else if (File.Exists(updTxtPath))
         {
-            if (releaseManifest == null)
+            if (rm == null)
             {
                 throw new InvalidOperationException("ReleaseManifest should exist.");
             }
 
-            var version = await File.ReadAllTextAsync(updTxtPath);
+            var version = (await File.ReadAllTextAsync(updTxtPath)).Trim();
             if (!string.IsNullOrEmpty(releaseManifest.LatestVersion))
             {
                 if (new Version(releaseManifest.LatestVersion) >= new Version(version))

@@ -52,6 +52,12 @@ namespace GDownloader
             };
 
             proc.Start();
+            // Both pipes are drained, or unrar blocks once one of them fills.
+            var errors = proc.StandardError.ReadToEndAsync();
+            string? line;
+            while ((line = await proc.StandardOutput.ReadLineAsync()) is not null)
+                ParseProgress(line, onProgress, Logger.Log, proc);
+            await errors;
             await proc.WaitForExitAsync();
         }
 

@@ -1058,14 +1058,15 @@ namespace NorneFen.Utils
         public int Read7BitEncodedInt()
         {
             // Each byte carries 7 value bits, low groups first, and a set high bit means another
-            // byte follows. For example, bytes AC 02 give 0x2C | (0x02 << 7) = 300.
+            // byte follows. For example, bytes AC 02 give 0x2C | (0x02 << 7) = 300. The end of the
+            // stream reads as 0, as ReadBytes leaves it, and ends the value.
             int returnValue = 0;
             byte bitMaxCount = 0;
 
             byte tempByte;
             do
             {
-                tempByte = (byte)ReadByte();
+                tempByte = (byte)Math.Max(ReadByte(), 0);
                 returnValue |= (tempByte & 0x7f) << bitMaxCount;
                 bitMaxCount += 7;
             }
@@ -1110,10 +1111,12 @@ namespace NorneFen.Utils
         {
             // Steps back from just before the current position across bytes matching the pattern.
             // Position ends on the first byte of that run, just after the first non-matching byte
-            // found.
+            // found, or at the start of the stream.
             long savePos = Position;
 
             // Go to the first character before the '\0' char
+            if (Position == 0)
+                return;
             Position--;
 
             bool isLetter = true;
@@ -1129,6 +1132,8 @@ namespace NorneFen.Utils
                 if (matchLetter)
                 {
                     savePos = Position;
+                    if (Position == 0)
+                        break;
                     Position--;
                 }
                 else
@@ -1155,18 +1160,18 @@ namespace NorneFen.Utils
 
         /// <summary>
         /// Returns the bytes up to and including the terminating 0. A 0 byte at the cursor gives a
-        /// one-element array.
+        /// one-element array, and the end of the stream reads as that 0.
         /// </summary>
         public byte[] ReadStringByte()
         {
             var stringBytes = new List<byte>();
 
             // Grab bytes until null has been found
-            var currentByte = (byte)ReadByte();
+            var currentByte = (byte)Math.Max(ReadByte(), 0);
             stringBytes.Add(currentByte);
             while (currentByte != 0)
             {
-                currentByte = (byte)ReadByte();
+                currentByte = (byte)Math.Max(ReadByte(), 0);
                 stringBytes.Add(currentByte);
             }
 

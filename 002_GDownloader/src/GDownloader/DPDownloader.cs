@@ -764,8 +764,6 @@ namespace GDownloader
 
                         // After reset, bytes = what we want to send!
                         bytesNow = 0;
-                        // Stands in for zero elapsed time in the check below.
-                        elapsedSec = 0.001;
                     }
                 }
 
@@ -956,7 +954,7 @@ namespace GDownloader
                     activeChunks = _resumeMeta.Chunks
                         .Count(c => c.Status is ChunkStatus.Downloading or ChunkStatus.Pending);
 
-                    string eta = ComputeEta(remainingBytes, _emaSpeed, progressPct, activeChunks);
+                    string eta = ComputeEta(remainingBytes, _emaSpeed, progressPct);
 
                     var info = new ProgressInfo
                     {
@@ -973,7 +971,7 @@ namespace GDownloader
             }
         }
 
-        private string ComputeEta(long remainingBytes, double speedBps, double progress, int activeChunks)
+        private string ComputeEta(long remainingBytes, double speedBps, double progress)
         {
             if (speedBps <= 0)
                 return "--:--:--";

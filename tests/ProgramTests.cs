@@ -149,14 +149,21 @@ public class ProgramTests
 
         Assert.Equal(1, completed);
 
-        // Paused while four of the eight chunks wait on the server and the rest on the semaphore.
+        // Paused with the first of eight chunks done, as an earlier run left it, and the rest
+        // waiting on the server or the semaphore.
         using var slow = new TestServer(ctx =>
         {
             if (ctx.Request.HttpMethod == "GET")
                 Thread.Sleep(2000);
             TestServer.Serve(folder, ctx);
         });
-        (downloader, _) = await Downloader(folder, slow, TempDir());
+        var downloads = TempDir();
+        (downloader, var metadataIo) = await Downloader(folder, slow, downloads);
+        var meta = await metadataIo.CreateNewAsync(8, false);
+        meta.Chunks[0].Downloaded = meta.Chunks[0].End + 1;
+        meta.Chunks[0].Status = ChunkStatus.Completed;
+        await metadataIo.SaveAtomicAsync(meta);
+        File.WriteAllBytes(Path.Combine(downloads, "Game.bin.tmp"), data);
         downloader.DownloadCompleted += () => completed++;
         var run = downloader.StartAsync();
         await Task.Delay(500);

@@ -133,7 +133,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public async Task Download_FinishesUnderSpeedLimitBelowOneRead_AndPauseIsNoCompletion()
+    public async Task Download_FinishesUnderSpeedLimitBelowOneRead_AndPauseIsNoCompletionNorFailure()
     {
         var folder = TempDir();
         var data = RandomBytes(3000);
@@ -171,6 +171,14 @@ public class ProgramTests
         await run;
 
         Assert.Equal(1, completed);
+
+        // Paused while all four chunks wait on the server: StartAsync returns with no failure.
+        (downloader, _) = await Downloader(folder, slow, TempDir());
+        downloader.ChunkCount = 4;
+        run = downloader.StartAsync();
+        await Task.Delay(500);
+        await downloader.PauseAsync();
+        await run;
     }
 
     [Fact]

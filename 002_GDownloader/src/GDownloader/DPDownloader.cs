@@ -326,7 +326,9 @@ namespace GDownloader
                         catch (Exception ex) { Console.WriteLine(ex); allCompleted = false; }
                     }
 
-                    if (allFailed)
+                    // Chunks cancelled by PauseAsync or the caller's token are Failed too; that is
+                    // a pause, not a failure.
+                    if (allFailed && !_cts.IsCancellationRequested)
                     {
                         await resumeMetaIO.SaveAtomicAsync(_resumeMeta).ConfigureAwait(false);
                         _cts.Cancel();
